@@ -68,8 +68,8 @@ namespace Norrano.Dism
             foreach (var item in currentInfos)
             {
                 nextImageInfo = new IxtelioDismImageInfo();
-                nextImageInfo.Architecture = item.Architecture;
-                nextImageInfo.Bootable = item.Bootable;
+                nextImageInfo.Architecture = (IxtelioDismProcessorArchitecture)item.Architecture;
+                nextImageInfo.Bootable = (IxtelioDismImageBootable)item.Bootable;
                 // Assumes the API always supplies CustomizedInfo; a null here throws a
                 // NullReferenceException out of this method.
                 nextImageInfo.CustomizedInfo = 
@@ -89,7 +89,7 @@ namespace Norrano.Dism
                 nextImageInfo.ImageIndex = item.ImageIndex;
                 nextImageInfo.ImageName = item.ImageName;
                 nextImageInfo.ImageSize = item.ImageSize;
-                nextImageInfo.ImageType = item.ImageType;
+                nextImageInfo.ImageType = (IxtelioDismImageType)item.ImageType;
                 nextImageInfo.InstallationType = item.InstallationType;
                 nextImageInfo.ProductName = item.ProductName;
                 nextImageInfo.ProductSuite = item.ProductSuite;

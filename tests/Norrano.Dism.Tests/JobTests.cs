@@ -1,0 +1,104 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Xunit;
+
+namespace Norrano.Dism.Tests
+{
+    /// <summary>
+    /// The jobs of each back end, run for real on a WIM through the stand-ins.
+    /// </summary>
+    public class JobTests
+    {
+        [Theory]
+        [InlineData("api")]
+        public void GetImageInfoListsEveryImage(string backEnd)
+        {
+            using var image = new TestImage();
+            var infos = new List<IxtelioDismImageInfo>();
+
+            image.Open(backEnd).GetImageInfo(ref infos);
+
+            Assert.Equal(new[] { 1, 2 }, infos.Select(info => info.ImageIndex));
+            Assert.Equal(new[] { "First", "Second" }, infos.Select(info => info.ImageName));
+            Assert.Equal(new[] { "First image", "Second image" }, infos.Select(info => info.ImageDescription));
+            Assert.Equal(new ulong[] { 11, 6 }, infos.Select(info => info.ImageSize));
+            Assert.All(infos, info => Assert.Equal(IxtelioDismImageType.Wim, info.ImageType));
+            Assert.Equal(new long[] { 3, 1 }, infos.Select(info => info.CustomizedInfo.DirectoryCount));
+            Assert.Equal(new long[] { 2, 1 }, infos.Select(info => info.CustomizedInfo.FileCount));
+            Assert.InRange(infos[0].CustomizedInfo.CreatedTime, DateTime.UtcNow.AddHours(-1), DateTime.UtcNow.AddHours(1));
+        }
+
+        [Theory]
+        [InlineData("api")]
+        public void MountReadWriteAddDriversAndCommit(string backEnd)
+        {
+            using var image = new TestImage();
+            var dism = image.Open(backEnd);
+            string drivers = Path.GetDirectoryName(image.Write("drivers/net.inf", "[Version]"));
+
+            Assert.True(dism.MountImage(image.MountDir, 1, false));
+            Assert.True(File.Exists(Path.Combine(image.MountDir, "readme.txt")));
+            Assert.True(dism.AddDriver(image.MountDir, drivers, false, false));
+            Assert.True(dism.UnmountImage(image.MountDir, true));
+
+            Assert.Empty(Directory.GetFileSystemEntries(image.MountDir));
+            Assert.Contains("/Windows/INF/net.inf", image.Paths(1));
+        }
+
+        [Theory]
+        [InlineData("api")]
+        public void MountReadOnlyRefusesDriversAndDiscards(string backEnd)
+        {
+            using var image = new TestImage();
+            var dism = image.Open(backEnd);
+            string drivers = Path.GetDirectoryName(image.Write("drivers/net.inf", "[Version]"));
+            string[] before = image.Paths(2);
+
+            Assert.True(dism.MountImage(image.MountDir, 2, true));
+            File.WriteAllText(Path.Combine(image.MountDir, "scratch.txt"), "changed");
+            Assert.False(dism.AddDriver(image.MountDir, drivers, false, false));
+            Assert.True(dism.UnmountImage(image.MountDir, false));
+
+            Assert.Equal(before, image.Paths(2));
+            Assert.Empty(Directory.GetFileSystemEntries(image.MountDir));
+        }
+
+        [Theory]
+        [InlineData("api")]
+        public void GuardsRejectBlankMountPathAndIndexZero(string backEnd)
+        {
+            using var image = new TestImage();
+            var dism = image.Open(backEnd);
+
+            Assert.False(dism.MountImage(" ", 1, false));
+            Assert.False(dism.MountImage(image.MountDir, 0, false));
+            Assert.False(dism.UnmountImage(string.Empty, true));
+            Assert.False(dism.AddDriver(" ", image.Root, false, false));
+            Assert.Empty(Directory.GetFileSystemEntries(image.MountDir));
+        }
+
+        [Fact]
+        public void ApiGetImageInfoThrowsForMissingFile()
+        {
+            using var image = new TestImage();
+            var infos = new List<IxtelioDismImageInfo>();
+
+            var dism = image.Open("api", Path.Combine(image.Root, "missing.wim"));
+
+            Assert.Throws<FileNotFoundException>(() => dism.GetImageInfo(ref infos));
+        }
+
+        [Fact]
+        public void ApiAddDriverFailsForFolderWithoutInf()
+        {
+            using var image = new TestImage();
+            var dism = image.Open("api");
+            Assert.True(dism.MountImage(image.MountDir, 1, false));
+
+            Assert.False(dism.AddDriver(image.MountDir, Path.Combine(image.Root, "two"), false, false));
+            Assert.False(Directory.Exists(Path.Combine(image.MountDir, "Windows", "INF")));
+        }
+    }
+}
