@@ -230,7 +230,7 @@ namespace Microsoft.Dism
 
             if (!File.Exists(filePath))
             {
-                throw new FileNotFoundException("The file was not found.", filePath);
+                throw new FileNotFoundException(string.Format("The file {0} was not found.", filePath), filePath);
             }
 
             string folder = Path.Combine(session.Mount.MountPath, imageFolder);

@@ -13,6 +13,8 @@ namespace Norrano.Dism.Tests
     {
         [Theory]
         [InlineData("api")]
+        [InlineData("command")]
+        [InlineData("commandex")]
         public void GetImageInfoListsEveryImage(string backEnd)
         {
             using var image = new TestImage();
@@ -32,6 +34,8 @@ namespace Norrano.Dism.Tests
 
         [Theory]
         [InlineData("api")]
+        [InlineData("command")]
+        [InlineData("commandex")]
         public void MountReadWriteAddDriversAndCommit(string backEnd)
         {
             using var image = new TestImage();
@@ -49,6 +53,8 @@ namespace Norrano.Dism.Tests
 
         [Theory]
         [InlineData("api")]
+        [InlineData("command")]
+        [InlineData("commandex")]
         public void MountReadOnlyRefusesDriversAndDiscards(string backEnd)
         {
             using var image = new TestImage();
@@ -67,6 +73,8 @@ namespace Norrano.Dism.Tests
 
         [Theory]
         [InlineData("api")]
+        [InlineData("command")]
+        [InlineData("commandex")]
         public void GuardsRejectBlankMountPathAndIndexZero(string backEnd)
         {
             using var image = new TestImage();
@@ -77,6 +85,91 @@ namespace Norrano.Dism.Tests
             Assert.False(dism.UnmountImage(string.Empty, true));
             Assert.False(dism.AddDriver(" ", image.Root, false, false));
             Assert.Empty(Directory.GetFileSystemEntries(image.MountDir));
+        }
+
+        [Theory]
+        [InlineData("api")]
+        [InlineData("command")]
+        [InlineData("commandex")]
+        public void FailingServicingGivesFalse(string backEnd)
+        {
+            using var image = new TestImage();
+            var dism = image.Open(backEnd);
+
+            Assert.False(dism.MountImage(image.MountDir, 9, false));
+            Assert.False(dism.UnmountImage(image.MountDir, true));
+            Assert.True(dism.MountImage(image.MountDir, 1, false));
+            Assert.False(dism.AddDriver(image.MountDir, Path.Combine(image.Root, "missing.inf"), false, false));
+            Assert.False(dism.AddPackage(image.MountDir, new List<string> { Path.Combine(image.Root, "missing.cab") }, false, false));
+        }
+
+        [Theory]
+        [InlineData("command")]
+        [InlineData("commandex")]
+        public void CommandAddsDriversAndPackageAndListsTheMount(string backEnd)
+        {
+            using var image = new TestImage();
+            var dism = image.Open(backEnd);
+            string first = image.Write("drivers/a/first.inf", "[Version]");
+            string second = image.Write("drivers/b/second.inf", "[Version]");
+            string package = image.Write("update.cab", "package");
+            var mounts = new List<IxtelioMountedWimInfo>();
+
+            Assert.True(dism.MountImage(image.MountDir, 2, false));
+            Assert.True(dism.AddDriver(image.MountDir, new List<string> { first, Path.GetDirectoryName(second) }, true, false));
+            Assert.True(dism.AddPackage(image.MountDir, new List<string> { package }, true, true));
+            dism.GetMountedWimInfo(ref mounts);
+            var mount = Assert.Single(mounts);
+            Assert.Equal(image.MountDir, mount.MountDir);
+            Assert.Equal(image.ImageFile, mount.ImageFile);
+            Assert.Equal(2, mount.ImageIndex);
+            Assert.True(mount.MountedReadOrWrite);
+            Assert.True(mount.Status);
+            Assert.True(dism.UnmountImage(image.MountDir, true));
+
+            string[] paths = image.Paths(2);
+            Assert.Contains("/Windows/INF/first.inf", paths);
+            Assert.Contains("/Windows/INF/second.inf", paths);
+            Assert.Contains("/Windows/servicing/Packages/update.cab", paths);
+        }
+
+        [Theory]
+        [InlineData("command")]
+        [InlineData("commandex")]
+        public void CleanupDropsMountWhoseFolderIsGone(string backEnd)
+        {
+            using var image = new TestImage();
+            var dism = image.Open(backEnd);
+            var mounts = new List<IxtelioMountedWimInfo>();
+            Assert.True(dism.MountImage(image.MountDir, 1, true));
+            Directory.Delete(image.MountDir, true);
+
+            dism.GetMountedWimInfo(ref mounts);
+            Assert.False(Assert.Single(mounts).Status);
+            dism.Cleanup();
+            dism.GetMountedWimInfo(ref mounts);
+
+            Assert.Empty(mounts);
+        }
+
+        [Theory]
+        [InlineData("command")]
+        [InlineData("commandex")]
+        public void CommandListsNoMountsAndNoImagesOfMissingOrUnsupportedFile(string backEnd)
+        {
+            using var image = new TestImage();
+            var mounts = new List<IxtelioMountedWimInfo> { new IxtelioMountedWimInfo() };
+            var infos = new List<IxtelioDismImageInfo> { new IxtelioDismImageInfo() };
+            string esdFile = Path.ChangeExtension(image.ImageFile, ".esd");
+            File.Copy(image.ImageFile, esdFile);
+
+            image.Open(backEnd).GetMountedWimInfo(ref mounts);
+            image.Open(backEnd, Path.Combine(image.Root, "missing.wim")).GetImageInfo(ref infos);
+            Assert.Empty(mounts);
+            Assert.Empty(infos);
+
+            image.Open(backEnd, esdFile).GetImageInfo(ref infos);
+            Assert.Empty(infos);
         }
 
         [Fact]
