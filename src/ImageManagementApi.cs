@@ -6,7 +6,7 @@ using Microsoft.Dism;
 
 namespace Norrano.Dism
 {
-    public class ImageManagementApi : ImageManagementBase
+    public class ImageManagementApi : ImageManagementBase, IDisposable
     {
         #region Constructors
 
@@ -156,8 +156,7 @@ namespace Norrano.Dism
         }
 
         /// <summary>
-        /// Adds every .inf directly inside driverPath; bRecurse is ignored and subfolders are not
-        /// searched.
+        /// Adds every .inf inside driverPath; with bRecurse, the .inf files of its subfolders too.
         /// </summary>
         public override bool AddDriver(string mountPath, string driverPath, bool bForceUnsigned, bool bRecurse)
         {
@@ -178,7 +177,8 @@ namespace Norrano.Dism
             try
             {
                 // Throws for a missing folder, caught below as false.
-                var files = Directory.GetFiles(driverPath, "*.inf");
+                var files = Directory.GetFiles(driverPath, "*.inf",
+                                               bRecurse ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly);
 
                 if (files.Count() == 0)
                 {
@@ -235,6 +235,28 @@ namespace Norrano.Dism
 
         public override void GetMountedWimInfo(ref List<IxtelioMountedWimInfo> pIxtelioMountedWimInfos)
         {
+            if (pIxtelioMountedWimInfos == null)
+            {
+                return;
+            }
+
+            if (pIxtelioMountedWimInfos.Count > 0)
+            {
+                pIxtelioMountedWimInfos.Clear();
+            }
+
+            foreach (var item in DismApi.GetMountedImages())
+            {
+                pIxtelioMountedWimInfos.Add(
+                    new IxtelioMountedWimInfo
+                    {
+                        MountDir = item.MountPath,
+                        ImageFile = item.ImageFilePath,
+                        ImageIndex = item.ImageIndex,
+                        MountedReadOrWrite = item.MountMode == DismMountMode.ReadWrite,
+                        Status = item.MountStatus == DismMountStatus.Ok
+                    });
+            }
         }
 
         public override bool AddPackage(string mountPath, List<string> packagePaths, bool bIgnoreCheck, bool bPreventPending)
@@ -242,9 +264,6 @@ namespace Norrano.Dism
             return false;
         }
 
-        /// <summary>
-        /// Not declared through IDisposable, so using blocks cannot call it.
-        /// </summary>
         public void Dispose()
         {
             Dispose(true);

@@ -51,7 +51,7 @@ namespace Norrano.Dism
 
             // /english pins the output language, since the index lines and success text are found
             // by matching English words.
-            string arguments = string.Format("/WimFile:{0} /english", ImageFilePath);
+            string arguments = string.Format("/WimFile:\"{0}\" /english", ImageFilePath);
             string pStandardOutputText = null;
             string pStandardErrorText = null;
             ExeCommand(true, "/Get-WimInfo", arguments, out pStandardOutputText, out pStandardErrorText);
@@ -74,7 +74,7 @@ namespace Norrano.Dism
             List<string> imagesInfo = new List<string>();
             foreach (int index in indexTable)
             {
-                arguments = string.Format("/WimFile:{0} /Index:{1} /english", ImageFilePath, index);
+                arguments = string.Format("/WimFile:\"{0}\" /Index:{1} /english", ImageFilePath, index);
                 ExeCommand(true, "/Get-WimInfo", arguments, out pStandardOutputText, out pStandardErrorText);
                 // An index whose detail call prints nothing is skipped, so the result can hold
                 // fewer entries than indexTable.
@@ -127,14 +127,12 @@ namespace Norrano.Dism
 
             if (!bReadOnly)
             {
-                // Paths go into the command line without quotes, so a path containing spaces
-                // splits into separate dism arguments.
-                arguments = String.Format("/WimFile:{0} /index:{1} /MountDir:{2} /english", ImageFilePath,
+                arguments = String.Format("/WimFile:\"{0}\" /index:{1} /MountDir:\"{2}\" /english", ImageFilePath,
                                           imageIndex, mountPath);
             }
             else
             {
-                arguments = String.Format("/WimFile:{0} /index:{1} /MountDir:{2} /ReadOnly /english", ImageFilePath,
+                arguments = String.Format("/WimFile:\"{0}\" /index:{1} /MountDir:\"{2}\" /ReadOnly /english", ImageFilePath,
                                           imageIndex, mountPath);
             }
 
@@ -170,11 +168,11 @@ namespace Norrano.Dism
             string arguments;
             if (commitChanges)
             {
-                arguments = String.Format("/MountDir:{0} /Commit /english", mountPath);
+                arguments = String.Format("/MountDir:\"{0}\" /Commit /english", mountPath);
             }
             else
             {
-                arguments = String.Format("/MountDir:{0} /discard /english", mountPath);
+                arguments = String.Format("/MountDir:\"{0}\" /discard /english", mountPath);
             }
 
             string pStandardOutputText = null;
@@ -221,7 +219,7 @@ namespace Norrano.Dism
             }
 
             // <current path>
-            arguments = String.Format("/Add-Driver /Driver:{0}", driverPath);
+            arguments = String.Format("/Add-Driver /Driver:\"{0}\"", driverPath);
             if (bForceUnsigned)
             {
                 arguments += " /ForceUnsigned";
@@ -237,7 +235,7 @@ namespace Norrano.Dism
             // reaching the caller.
             try
             {
-                argImageOption = String.Format("/image:{0}", mountPath);
+                argImageOption = String.Format("/image:\"{0}\"", mountPath);
                 ExeCommand(true, argImageOption, arguments, out pStandardOutputText, out pStandardErrorText);
                 if (string.IsNullOrEmpty(pStandardOutputText))
                 {
@@ -300,7 +298,7 @@ namespace Norrano.Dism
 
             try
             {
-                argImageOption = String.Format("/image:{0}", mountPath);
+                argImageOption = String.Format("/image:\"{0}\"", mountPath);
                 ExeCommand(true, argImageOption, arguments, out pStandardOutputText, out pStandardErrorText);
                 if (string.IsNullOrEmpty(pStandardOutputText))
                 {
@@ -426,7 +424,7 @@ namespace Norrano.Dism
 
             try
             {
-                argImageOption = String.Format("/image:{0}", mountPath);
+                argImageOption = String.Format("/image:\"{0}\"", mountPath);
                 ExeCommand(true, argImageOption, arguments, out pStandardOutputText, out pStandardErrorText);
                 if (string.IsNullOrEmpty(pStandardOutputText))
                 {

@@ -44,7 +44,7 @@ namespace Norrano.Dism
 
             // /english is needed because RetrieveIndexTable and the success check match English
             // words.
-            string arguments = string.Format("/ImageFile:{0} /english", ImageFilePath);
+            string arguments = string.Format("/ImageFile:\"{0}\" /english", ImageFilePath);
             string pStandardOutputText = null;
             string pStandardErrorText = null;
             ExeCommand(true, "/Get-ImageInfo", arguments, out pStandardOutputText, out pStandardErrorText);
@@ -65,7 +65,7 @@ namespace Norrano.Dism
             List<string> imagesInfo = new List<string>();
             foreach (int index in indexTable)
             {
-                arguments = string.Format("/ImageFile:{0} /Index:{1} /english", ImageFilePath, index);
+                arguments = string.Format("/ImageFile:\"{0}\" /Index:{1} /english", ImageFilePath, index);
                 ExeCommand(true, "/Get-ImageInfo", arguments, out pStandardOutputText, out pStandardErrorText);
                 if (!string.IsNullOrEmpty(pStandardOutputText))
                 {
@@ -90,8 +90,7 @@ namespace Norrano.Dism
         }
 
         /// <summary>
-        /// Indexes start at 1; a blank path or an index below 1 fails before dism runs. Paths are
-        /// not quoted.
+        /// Indexes start at 1; a blank path or an index below 1 fails before dism runs.
         /// </summary>
         public override bool MountImage(string mountPath, int imageIndex, bool bReadOnly)
         {
@@ -113,12 +112,12 @@ namespace Norrano.Dism
 
             if (!bReadOnly)
             {
-                arguments = String.Format("/ImageFile:{0} /index:{1} /MountDir:{2} /english", ImageFilePath,
+                arguments = String.Format("/ImageFile:\"{0}\" /index:{1} /MountDir:\"{2}\" /english", ImageFilePath,
                                           imageIndex, mountPath);
             }
             else
             {
-                arguments = String.Format("/ImageFile:{0} /index:{1} /MountDir:{2} /ReadOnly /english", ImageFilePath,
+                arguments = String.Format("/ImageFile:\"{0}\" /index:{1} /MountDir:\"{2}\" /ReadOnly /english", ImageFilePath,
                                           imageIndex, mountPath);
             }
 
@@ -153,11 +152,11 @@ namespace Norrano.Dism
             string arguments;
             if (commitChanges)
             {
-                arguments = String.Format("/MountDir:{0} /Commit /english", mountPath);
+                arguments = String.Format("/MountDir:\"{0}\" /Commit /english", mountPath);
             }
             else
             {
-                arguments = String.Format("/MountDir:{0} /discard /english", mountPath);
+                arguments = String.Format("/MountDir:\"{0}\" /discard /english", mountPath);
             }
 
             string pStandardOutputText = null;

@@ -136,13 +136,13 @@ namespace Norrano.Dism.Utilities
         {
             bool bSucceeded = false;
 
-            if (!string.IsNullOrEmpty(driveLetter) || !string.IsNullOrWhiteSpace(driveLetter))
+            if (string.IsNullOrEmpty(driveLetter) || string.IsNullOrWhiteSpace(driveLetter))
             {
                 return bSucceeded;
             }
 
             string PhysicalDrive = GetPhysicalDriveNumber(driveLetter);
-            if (!string.IsNullOrEmpty(PhysicalDrive) || !string.IsNullOrWhiteSpace(PhysicalDrive))
+            if (string.IsNullOrEmpty(PhysicalDrive) || string.IsNullOrWhiteSpace(PhysicalDrive))
             {
                 return bSucceeded;
             }

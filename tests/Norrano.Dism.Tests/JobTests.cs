@@ -36,15 +36,23 @@ namespace Norrano.Dism.Tests
         [InlineData("api")]
         [InlineData("command")]
         [InlineData("commandex")]
-        public void MountReadWriteAddDriversAndCommit(string backEnd)
+        public void MountReadWriteAddDriverListAndCommit(string backEnd)
         {
             using var image = new TestImage();
             var dism = image.Open(backEnd);
             string drivers = Path.GetDirectoryName(image.Write("drivers/net.inf", "[Version]"));
+            var mounts = new List<IxtelioMountedWimInfo>();
 
             Assert.True(dism.MountImage(image.MountDir, 1, false));
             Assert.True(File.Exists(Path.Combine(image.MountDir, "readme.txt")));
             Assert.True(dism.AddDriver(image.MountDir, drivers, false, false));
+            dism.GetMountedWimInfo(ref mounts);
+            var mount = Assert.Single(mounts);
+            Assert.Equal(image.MountDir, mount.MountDir);
+            Assert.Equal(image.ImageFile, mount.ImageFile);
+            Assert.Equal(1, mount.ImageIndex);
+            Assert.True(mount.MountedReadOrWrite);
+            Assert.True(mount.Status);
             Assert.True(dism.UnmountImage(image.MountDir, true));
 
             Assert.Empty(Directory.GetFileSystemEntries(image.MountDir));
@@ -106,25 +114,17 @@ namespace Norrano.Dism.Tests
         [Theory]
         [InlineData("command")]
         [InlineData("commandex")]
-        public void CommandAddsDriversAndPackageAndListsTheMount(string backEnd)
+        public void CommandAddsSeveralDriversAndPackage(string backEnd)
         {
             using var image = new TestImage();
             var dism = image.Open(backEnd);
             string first = image.Write("drivers/a/first.inf", "[Version]");
             string second = image.Write("drivers/b/second.inf", "[Version]");
             string package = image.Write("update.cab", "package");
-            var mounts = new List<IxtelioMountedWimInfo>();
 
             Assert.True(dism.MountImage(image.MountDir, 2, false));
             Assert.True(dism.AddDriver(image.MountDir, new List<string> { first, Path.GetDirectoryName(second) }, true, false));
             Assert.True(dism.AddPackage(image.MountDir, new List<string> { package }, true, true));
-            dism.GetMountedWimInfo(ref mounts);
-            var mount = Assert.Single(mounts);
-            Assert.Equal(image.MountDir, mount.MountDir);
-            Assert.Equal(image.ImageFile, mount.ImageFile);
-            Assert.Equal(2, mount.ImageIndex);
-            Assert.True(mount.MountedReadOrWrite);
-            Assert.True(mount.Status);
             Assert.True(dism.UnmountImage(image.MountDir, true));
 
             string[] paths = image.Paths(2);
@@ -134,6 +134,7 @@ namespace Norrano.Dism.Tests
         }
 
         [Theory]
+        [InlineData("api")]
         [InlineData("command")]
         [InlineData("commandex")]
         public void CleanupDropsMountWhoseFolderIsGone(string backEnd)
@@ -163,13 +164,66 @@ namespace Norrano.Dism.Tests
             string esdFile = Path.ChangeExtension(image.ImageFile, ".esd");
             File.Copy(image.ImageFile, esdFile);
 
-            image.Open(backEnd).GetMountedWimInfo(ref mounts);
+            var dism = image.Open(backEnd);
+            dism.Cleanup();
+            dism.GetMountedWimInfo(ref mounts);
             image.Open(backEnd, Path.Combine(image.Root, "missing.wim")).GetImageInfo(ref infos);
             Assert.Empty(mounts);
             Assert.Empty(infos);
 
             image.Open(backEnd, esdFile).GetImageInfo(ref infos);
             Assert.Empty(infos);
+        }
+
+        [Theory]
+        [InlineData("api")]
+        [InlineData("command")]
+        [InlineData("commandex")]
+        public void AddDriverSearchesSubfoldersOnlyWithRecurse(string backEnd)
+        {
+            using var image = new TestImage();
+            var dism = image.Open(backEnd);
+            string drivers = Path.Combine(image.Root, "drivers");
+            image.Write("drivers/display/video.inf", "[Version]");
+            Assert.True(dism.MountImage(image.MountDir, 1, false));
+
+            Assert.False(dism.AddDriver(image.MountDir, drivers, false, false));
+            Assert.True(dism.AddDriver(image.MountDir, drivers, false, true));
+            Assert.True(File.Exists(Path.Combine(image.MountDir, "Windows", "INF", "video.inf")));
+        }
+
+        [Theory]
+        [InlineData("command")]
+        [InlineData("commandex")]
+        public void CommandHandlesPathsWithSpaces(string backEnd)
+        {
+            using var image = new TestImage("norrano space ");
+            var dism = image.Open(backEnd);
+            string driver = image.Write("my drivers/net.inf", "[Version]");
+            var infos = new List<IxtelioDismImageInfo>();
+
+            dism.GetImageInfo(ref infos);
+            Assert.Equal(2, infos.Count);
+            Assert.True(dism.MountImage(image.MountDir, 1, false));
+            Assert.True(dism.AddDriver(image.MountDir, driver, false, false));
+            Assert.True(dism.UnmountImage(image.MountDir, true));
+            Assert.Contains("/Windows/INF/net.inf", image.Paths(1));
+        }
+
+        [Fact]
+        public void ApiShutsDownAtTheEndOfAUsingBlock()
+        {
+            using var image = new TestImage();
+            var mounts = new List<IxtelioMountedWimInfo>();
+            ImageManagementApi dism;
+
+            using (dism = new ImageManagementApi(image.ImageFile))
+            {
+                dism.GetMountedWimInfo(ref mounts);
+            }
+
+            Assert.True(dism.IsDisposed);
+            Assert.Throws<InvalidOperationException>(() => dism.GetMountedWimInfo(ref mounts));
         }
 
         [Fact]
