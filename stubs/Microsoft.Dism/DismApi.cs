@@ -318,8 +318,10 @@ namespace Microsoft.Dism
                     break;
                 case "Default Language":
                     info.DefaultLanguage = new CultureInfo(value);
+                    string languages;
+                    fields.TryGetValue("Languages", out languages);
                     info.DefaultLanguageIndex = Math.Max(0, Array.IndexOf(
-                        fields["Languages"].Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries), value));
+                        (languages ?? value).Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries), value));
                     break;
                 case "Build":
                 case "Service Pack Build":
