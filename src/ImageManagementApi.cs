@@ -214,9 +214,22 @@ namespace Norrano.Dism
             return bResult;
         }
 
+        /// <summary>
+        /// Adds each folder of driverPaths in order through the single-path overload, stopping at
+        /// the first that fails; drivers added before it remain in the image.
+        /// </summary>
         public override bool AddDriver(string mountPath, List<string> driverPaths, bool bForceUnsigned, bool bRecurse)
         {
-            return false;
+            bool bResult = false;
+
+            if (driverPaths.Count == 0)
+            {
+                return bResult;
+            }
+
+            bResult = driverPaths.All(item => AddDriver(mountPath, item, bForceUnsigned, bRecurse));
+
+            return bResult;
         }
 
         /// <summary>
@@ -259,9 +272,49 @@ namespace Norrano.Dism
             }
         }
 
+        /// <summary>
+        /// Adds each package of packagePaths in order in one offline session; a failing package
+        /// stops the loop and packages added before it remain in the image.
+        /// </summary>
         public override bool AddPackage(string mountPath, List<string> packagePaths, bool bIgnoreCheck, bool bPreventPending)
         {
-            return false;
+            bool bResult = false;
+            DismSession session = null;
+
+            if (string.IsNullOrEmpty(mountPath) || string.IsNullOrWhiteSpace(mountPath))
+            {
+                return bResult;
+            }
+
+            if (packagePaths.Count == 0)
+            {
+                return bResult;
+            }
+
+            try
+            {
+                session = DismApi.OpenOfflineSession(mountPath);
+
+                foreach (var item in packagePaths)
+                {
+                    DismApi.AddPackage(session, item, bIgnoreCheck, bPreventPending);
+                }
+
+                DismApi.CloseSession(session);
+
+                bResult = true;
+            }
+            catch
+            {
+                if (session != null)
+                {
+                    DismApi.CloseSession(session);
+                }
+
+                bResult = false;
+            }
+
+            return bResult;
         }
 
         public void Dispose()

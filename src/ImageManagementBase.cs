@@ -44,13 +44,13 @@ namespace Norrano.Dism
 
         public abstract bool AddDriver(string mountPath, string driverPath, bool bForceUnsigned, bool bRecurse);
 
-        public abstract bool AddDriver(string mountPath, List<string> driverPaths, bool bForceUnsigned, bool bRecurse); // Reserved
+        public abstract bool AddDriver(string mountPath, List<string> driverPaths, bool bForceUnsigned, bool bRecurse);
 
         public abstract void Cleanup();
 
         public abstract void GetMountedWimInfo(ref List<IxtelioMountedWimInfo> pIxtelioMountedWimInfos);
 
-        public abstract bool AddPackage(string mountPath, List<string> packagePaths, bool bIgnoreCheck, bool bPreventPending); // Reserved
+        public abstract bool AddPackage(string mountPath, List<string> packagePaths, bool bIgnoreCheck, bool bPreventPending);
 
         #endregion Methods
     }

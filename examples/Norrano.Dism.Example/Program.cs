@@ -5,9 +5,8 @@ namespace Norrano.Dism.Example
 
     /// <summary>
     /// Services one image file through the back end that --backend picks (command, commandex or
-    /// api): lists its images, mounts index 1 read-write, adds the drivers of a folder (and a
-    /// package, on the command back ends), lists the mounts and unmounts committing, printing what
-    /// each call returned.
+    /// api): lists its images, mounts index 1 read-write, adds the drivers of a folder and a
+    /// package, lists the mounts and unmounts committing, printing what each call returned.
     /// </summary>
     internal static class Program
     {
@@ -77,9 +76,7 @@ namespace Norrano.Dism.Example
                     Console.WriteLine("AddDriver: {0}", imageManagement.AddDriver(mountPath, driverPath, false, true));
                 }
 
-                // The API back end reserves AddPackage and always returns false.
-                if (!string.IsNullOrEmpty(packagePath) && !string.IsNullOrWhiteSpace(packagePath) &&
-                    !(imageManagement is ImageManagementApi))
+                if (!string.IsNullOrEmpty(packagePath) && !string.IsNullOrWhiteSpace(packagePath))
                 {
                     List<string> packagePaths = new List<string> { packagePath };
                     Console.WriteLine("AddPackage: {0}", imageManagement.AddPackage(mountPath, packagePaths, false, false));

@@ -112,9 +112,10 @@ namespace Norrano.Dism.Tests
         }
 
         [Theory]
+        [InlineData("api")]
         [InlineData("command")]
         [InlineData("commandex")]
-        public void CommandAddsSeveralDriversAndPackage(string backEnd)
+        public void AddsSeveralDriversAndPackage(string backEnd)
         {
             using var image = new TestImage();
             var dism = image.Open(backEnd);
@@ -123,7 +124,7 @@ namespace Norrano.Dism.Tests
             string package = image.Write("update.cab", "package");
 
             Assert.True(dism.MountImage(image.MountDir, 2, false));
-            Assert.True(dism.AddDriver(image.MountDir, new List<string> { first, Path.GetDirectoryName(second) }, true, false));
+            Assert.True(dism.AddDriver(image.MountDir, new List<string> { Path.GetDirectoryName(first), Path.GetDirectoryName(second) }, true, false));
             Assert.True(dism.AddPackage(image.MountDir, new List<string> { package }, true, true));
             Assert.True(dism.UnmountImage(image.MountDir, true));
 
