@@ -8,6 +8,13 @@ namespace Norrano.Dism
 {
     public class ImageManagementApi : ImageManagementBase, IDisposable
     {
+        #region Fields
+
+        private static readonly object s_apiLock = new object();
+        private static int s_apiUsers;
+
+        #endregion Fields
+
         #region Constructors
 
         public ImageManagementApi()
@@ -16,12 +23,21 @@ namespace Norrano.Dism
         }
 
         /// <summary>
-        /// Initialises the servicing API for this object; Dispose shuts it down, so each instance
-        /// must be disposed once.
+        /// The first live instance initialises the process-wide servicing API and disposing the
+        /// last one shuts it down, so each instance must be disposed once.
         /// </summary>
         public ImageManagementApi(string imageFilePath)
         {
-            DismApi.Initialize(DismLogLevel.LogErrors);
+            lock (s_apiLock)
+            {
+                if (s_apiUsers == 0)
+                {
+                    DismApi.Initialize(DismLogLevel.LogErrors);
+                }
+
+                s_apiUsers++;
+            }
+
             ImageFilePath = imageFilePath;
         }
 
@@ -324,7 +340,8 @@ namespace Norrano.Dism
         }
 
         /// <summary>
-        /// Guarded so Shutdown runs at most once per instance.
+        /// Guarded so each instance gives up its use of the API once; Shutdown runs when no other
+        /// instance still uses it.
         /// </summary>
         protected virtual void Dispose(bool disposing)
         {
@@ -335,7 +352,13 @@ namespace Norrano.Dism
 
             if (disposing)
             {
-                DismApi.Shutdown();
+                lock (s_apiLock)
+                {
+                    if (--s_apiUsers == 0)
+                    {
+                        DismApi.Shutdown();
+                    }
+                }
             }
 
             IsDisposed = true;

@@ -271,8 +271,9 @@ namespace Norrano.Dism
         }
 
         /// <summary>
-        /// XOR of the field hashes; empty and null strings both contribute 0, matching Equals which
-        /// treats them as unequal only when they differ.
+        /// XOR of the field hashes, the languages' taken culture by culture as Equals compares them;
+        /// empty and null strings both contribute 0, matching Equals which treats them as unequal
+        /// only when they differ.
         /// </summary>
         public override int GetHashCode()
         {
@@ -287,7 +288,7 @@ namespace Norrano.Dism
                 ImageIndex.GetHashCode() ^
                 ImageType.GetHashCode() ^
                 (string.IsNullOrEmpty(InstallationType) ? 0 : InstallationType.GetHashCode()) ^
-                Languages.GetHashCode() ^
+                Languages.Aggregate(0, (hash, language) => hash ^ language.GetHashCode()) ^
                 (string.IsNullOrEmpty(ProductName) ? 0 : ProductName.GetHashCode()) ^
                 (string.IsNullOrEmpty(ProductSuite) ? 0 : ProductSuite.GetHashCode()) ^
                 (string.IsNullOrEmpty(ProductType) ? 0 : ProductType.GetHashCode()) ^

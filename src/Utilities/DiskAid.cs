@@ -49,17 +49,22 @@ namespace Norrano.Dism.Utilities
             // string literal.
             string logicalDisk = logicalDiskId.Substring(0, 2).Replace("\\", "\\\\").Replace("'", "\\'");
             String searchScope = "ASSOCIATORS OF {Win32_LogicalDisk.DeviceID='" + logicalDisk + "'} WHERE AssocClass = Win32_LogicalDiskToPartition";
-            var diskPartitionQuery = new ManagementObjectSearcher(searchScope);
-            var diskPartitionCollection = diskPartitionQuery.Get();
-
-            foreach (ManagementBaseObject diskPartition in diskPartitionCollection)
+            using (var diskPartitionQuery = new ManagementObjectSearcher(searchScope))
+            using (var diskPartitionCollection = diskPartitionQuery.Get())
             {
-                searchScope = "ASSOCIATORS OF {Win32_DiskPartition.DeviceID='" + diskPartition["DeviceID"] + "'} WHERE AssocClass = Win32_DiskDriveToDiskPartition";
-                diskPartitionQuery = new ManagementObjectSearcher(searchScope);
-                var diskDriveCollection = diskPartitionQuery.Get();
-                foreach (var diskDrive in diskDriveCollection)
+                foreach (ManagementBaseObject diskPartition in diskPartitionCollection)
+                using (diskPartition)
                 {
-                    deviceId = diskDrive["DeviceID"].ToString();
+                    searchScope = "ASSOCIATORS OF {Win32_DiskPartition.DeviceID='" + diskPartition["DeviceID"] + "'} WHERE AssocClass = Win32_DiskDriveToDiskPartition";
+                    using (var diskDriveQuery = new ManagementObjectSearcher(searchScope))
+                    using (var diskDriveCollection = diskDriveQuery.Get())
+                    {
+                        foreach (var diskDrive in diskDriveCollection)
+                        using (diskDrive)
+                        {
+                            deviceId = diskDrive["DeviceID"].ToString();
+                        }
+                    }
                 }
             }
 
@@ -201,8 +206,10 @@ namespace Norrano.Dism.Utilities
                 return bSucceeded;
             }
 
-            var drives = new ManagementObjectSearcher("select * from Win32_Volume WHERE DriveLetter = '" + letter + "'");
-            foreach (ManagementObject volume in drives.Get())
+            using (var drives = new ManagementObjectSearcher("select * from Win32_Volume WHERE DriveLetter = '" + letter + "'"))
+            using (var volumes = drives.Get())
+            foreach (ManagementObject volume in volumes)
+            using (volume)
             {
                 var result = volume.InvokeMethod("Format", new object[] { fileSystem, quickFormat, clusterSize, label, enableCompression });
                 // depends on the flavor of the operating system the return values type may vary so we cannot use a switch() here

@@ -212,7 +212,7 @@ namespace Norrano.Dism.Tests
         }
 
         [Fact]
-        public void ApiShutsDownAtTheEndOfAUsingBlock()
+        public void ApiShutsDownWhenTheLastInstanceIsDisposed()
         {
             using var image = new TestImage();
             var mounts = new List<IxtelioMountedWimInfo>();
@@ -225,6 +225,10 @@ namespace Norrano.Dism.Tests
 
             Assert.True(dism.IsDisposed);
             Assert.Throws<InvalidOperationException>(() => dism.GetMountedWimInfo(ref mounts));
+
+            using var survivor = new ImageManagementApi(image.ImageFile);
+            new ImageManagementApi(image.ImageFile).Dispose();
+            survivor.GetMountedWimInfo(ref mounts);
         }
 
         [Fact]

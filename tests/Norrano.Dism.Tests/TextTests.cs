@@ -40,14 +40,16 @@ namespace Norrano.Dism.Tests
         [Fact]
         public void ImageInfoReadsDetailText()
         {
-            var info = new IxtelioDismImageInfo(Text(
+            string text = Text(
                 "Deployment Image Servicing and Management tool", "Version: 10.0.0.0", "",
                 @"Details for image : C:\images\install.WIM", "", "Index : 2", "Name : Pro",
                 "Description : Professional edition", "Size : 1,234,567 bytes", "Architecture : x86",
                 "Hal : acpiapic", "Version : 10.0.19041", "ServicePack Level : 3", "Edition : Professional",
                 "Installation : Client", "ProductType : WinNT", "ProductSuite : Terminal Server",
                 "System Root : WINDOWS", "Directories : 12", "Files : 34", "Created : 2020/01/05 - 13:04:05",
-                "Modified : 2020/01/06 - 08:00:00", "", Success));
+                "Modified : 2020/01/06 - 08:00:00", "", Success);
+            var info = new IxtelioDismImageInfo(text);
+            var same = new IxtelioDismImageInfo(text);
 
             Assert.Equal(IxtelioDismImageType.Wim, info.ImageType);
             Assert.Equal(2, info.ImageIndex);
@@ -67,6 +69,8 @@ namespace Norrano.Dism.Tests
             Assert.Equal(34, info.CustomizedInfo.FileCount);
             Assert.Equal(new DateTime(2020, 1, 5, 13, 4, 5), info.CustomizedInfo.CreatedTime);
             Assert.Equal(new DateTime(2020, 1, 6, 8, 0, 0), info.CustomizedInfo.ModifiedTime);
+            Assert.Equal(info, same);
+            Assert.Equal(info.GetHashCode(), same.GetHashCode());
         }
 
         [Fact]
