@@ -88,9 +88,6 @@ namespace Norrano.Dism
     /// </summary>
     public enum IxtelioDismReleaseType : int
     {
-        /// <summary>
-        /// No member doc comments here; names are used as the values stand.
-        /// </summary>
         CriticalUpdate = 0,
         Driver = 1,
         FeaturePack = 2,
@@ -252,7 +249,7 @@ namespace Norrano.Dism
     }
 
     /// <summary>
-    /// Plain values with no documented meaning beyond their names.
+    /// Specifies the signature state of the driver.
     /// </summary>
     public enum IxtelioDismDriverSignature : int
     {
@@ -287,9 +284,6 @@ namespace Norrano.Dism
     /// </summary>
     internal enum IxtelioDismImageIdentifier : int
     {
-        /// <summary>
-        /// Says whether an image is picked by its index or by its name.
-        /// </summary>
         ImageIndex = 0,
         ImageName = 1,
     }

@@ -218,7 +218,6 @@ namespace Norrano.Dism
                 return bSucceeded;
             }
 
-            // <current path>
             arguments = String.Format("/Add-Driver /Driver:\"{0}\"", driverPath);
             if (bForceUnsigned)
             {
@@ -280,7 +279,6 @@ namespace Norrano.Dism
                 return bSucceeded;
             }
 
-            // <multi-path>
             arguments = String.Format("/Add-Driver");
             foreach (string driverPath in driverPaths)
             {

@@ -483,9 +483,8 @@ namespace Norrano.Dism
                                             }
                                             else if (!bExist)
                                             {
-                                                // The key "ServicePack Build" also contains
-                                                // "Version"? No: it is matched neither here nor
-                                                // later, and its line falls through every branch.
+                                                // A "ServicePack Build" line matches no key and
+                                                // falls through every branch.
                                                 StringAid.ToRightHandSide(lines[i], STR_VERSION, STR_SEPARATOR, out bExist, out strValue);
 
                                                 if (!string.IsNullOrEmpty(strValue) ||
