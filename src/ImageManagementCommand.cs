@@ -279,7 +279,7 @@ namespace Norrano.Dism
                 return bSucceeded;
             }
 
-            arguments = String.Format("/Add-Driver");
+            arguments = "/Add-Driver";
             foreach (string driverPath in driverPaths)
             {
                 arguments += String.Format(" /Driver:\"{0}\"", driverPath);
@@ -405,7 +405,7 @@ namespace Norrano.Dism
                 return bSucceeded;
             }
 
-            arguments = String.Format("/Add-Package");
+            arguments = "/Add-Package";
             foreach (string packagePath in packagePaths)
             {
                 arguments += String.Format(" /PackagePath:\"{0}\"", packagePath);
@@ -701,10 +701,10 @@ namespace Norrano.Dism
             string strOutput = "Index";
             // The lowercase form is used only when "Index" appears nowhere in the output, so a
             // text never mixes both spellings in one pass.
-            if (!outputText.Contains("Index"))
+            if (!outputText.Contains(strOutput))
             {
                 strOutput = "index";
-                if (!outputText.Contains("index"))
+                if (!outputText.Contains(strOutput))
                 {
                     return;
                 }

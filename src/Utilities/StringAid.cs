@@ -196,7 +196,7 @@ namespace Norrano.Dism.Utilities
             }
 
             iCount = oneLineText.IndexOf(OpCompletedSuccessfully_string);
-            bResult = (iCount >= 0) ? true : false;
+            bResult = iCount >= 0;
 
             return bResult;
         }
@@ -220,7 +220,7 @@ namespace Norrano.Dism.Utilities
             }
 
             iCount = oneLineText.IndexOf(NoMountedImagesFound_string);
-            bResult = (iCount >= 0) ? true : false;
+            bResult = iCount >= 0;
 
             return bResult;
         }
