@@ -698,13 +698,13 @@ namespace Norrano.Dism
                 return;
             }
 
-            string strOutput = "Index";
+            string strToken = "Index";
             // The lowercase form is used only when "Index" appears nowhere in the output, so a
             // text never mixes both spellings in one pass.
-            if (!outputText.Contains(strOutput))
+            if (!outputText.Contains(strToken))
             {
-                strOutput = "index";
-                if (!outputText.Contains(strOutput))
+                strToken = "index";
+                if (!outputText.Contains(strToken))
                 {
                     return;
                 }
@@ -721,7 +721,7 @@ namespace Norrano.Dism
             {
                 if (!string.IsNullOrEmpty(resultBuf[i]) && !string.IsNullOrWhiteSpace(resultBuf[i]))
                 {
-                    if (resultBuf[i].Contains(strOutput))
+                    if (resultBuf[i].Contains(strToken))
                     {
                         string[] imageNameIndex = resultBuf[i].Split(new[] { ":" }, StringSplitOptions.None);
 

@@ -67,7 +67,7 @@ namespace Norrano.Dism
 
             string value = String.Empty;
             int iValue = 0;
-            bool bgetRightHandSideOkay = false;
+            bool bExist = false;
 
             if (string.IsNullOrEmpty(outputText) || string.IsNullOrWhiteSpace(outputText))
             {
@@ -98,27 +98,27 @@ namespace Norrano.Dism
                     if (!string.IsNullOrEmpty(resultBuf[i]) && !string.IsNullOrWhiteSpace(resultBuf[i]))
                     {
                         // Mounted Information
-                        StringAid.ToRightHandSide(resultBuf[i], STR_MOUNT_DIR, STR_SEPARATOR, out bgetRightHandSideOkay, out value);
+                        StringAid.ToRightHandSide(resultBuf[i], STR_MOUNT_DIR, STR_SEPARATOR, out bExist, out value);
                         if (!string.IsNullOrEmpty(value) || !string.IsNullOrWhiteSpace(value))
                         {
                             this.MountDir = value;
                         }
                         else
                         {
-                            if (!bgetRightHandSideOkay)
+                            if (!bExist)
                             {
                                 // Image File : <path>\sources\boot.wim
-                                StringAid.ToRightHandSide(resultBuf[i], STR_IMAGE_FILE, STR_SEPARATOR, out bgetRightHandSideOkay, out value);
+                                StringAid.ToRightHandSide(resultBuf[i], STR_IMAGE_FILE, STR_SEPARATOR, out bExist, out value);
                                 if (!string.IsNullOrEmpty(value) || !string.IsNullOrWhiteSpace(value))
                                 {
                                     this.ImageFile = value;
                                 }
                                 else
                                 {
-                                    if (!bgetRightHandSideOkay)
+                                    if (!bExist)
                                     {
                                         // Image Index : 1
-                                        StringAid.ToRightHandSide(resultBuf[i], STR_IMAGE_INDEX, STR_SEPARATOR, out bgetRightHandSideOkay, out value);
+                                        StringAid.ToRightHandSide(resultBuf[i], STR_IMAGE_INDEX, STR_SEPARATOR, out bExist, out value);
                                         if (!string.IsNullOrEmpty(value) || !string.IsNullOrWhiteSpace(value))
                                         {
                                             // Reset first, so an index that does not parse leaves
@@ -131,10 +131,10 @@ namespace Norrano.Dism
                                         }
                                         else
                                         {
-                                            if (!bgetRightHandSideOkay)
+                                            if (!bExist)
                                             {
                                                 // Mounted Read/Write : No
-                                                StringAid.ToRightHandSide(resultBuf[i], STR_MOUNTED_READ_OR_WRITE, STR_SEPARATOR, out bgetRightHandSideOkay, out value);
+                                                StringAid.ToRightHandSide(resultBuf[i], STR_MOUNTED_READ_OR_WRITE, STR_SEPARATOR, out bExist, out value);
                                                 if (!string.IsNullOrEmpty(value) || !string.IsNullOrWhiteSpace(value))
                                                 {
                                                     // Any value other than "yes" (case-insensitive)
@@ -150,10 +150,10 @@ namespace Norrano.Dism
                                                 }
                                                 else
                                                 {
-                                                    if (!bgetRightHandSideOkay)
+                                                    if (!bExist)
                                                     {
                                                         // Status : OK
-                                                        StringAid.ToRightHandSide(resultBuf[i], STR_STATUS, STR_SEPARATOR, out bgetRightHandSideOkay, out value);
+                                                        StringAid.ToRightHandSide(resultBuf[i], STR_STATUS, STR_SEPARATOR, out bExist, out value);
                                                         if (!string.IsNullOrEmpty(value) || !string.IsNullOrWhiteSpace(value))
                                                         {
                                                             // Only "ok" (case-insensitive) counts as healthy;

@@ -123,8 +123,8 @@ namespace Norrano.Dism.Utilities
                     break;
                 }
 
-                long driveSizeTB = driveSize / driveSizeBase;
-                if (driveSizeTB < driveSize32G)
+                long driveSizeGB = driveSize / driveSizeBase;
+                if (driveSizeGB < driveSize32G)
                 {
                     break;
                 }

@@ -31,7 +31,7 @@ namespace Norrano.Dism.Utilities
         //output pRightHandSide="C:\My Test\My Dism Dir";
         public static void ToRightHandSide(string oneLineText, string leftHandSide, string separatorText, out bool pbFoundleftHandSide, out string pRightHandSide)
         {
-            int iCount = 0;
+            int iIndex = 0;
             string sePortion = string.Empty;
 
             // Outputs are set before any early return, so a caller always gets false and an empty
@@ -72,9 +72,9 @@ namespace Norrano.Dism.Utilities
             try
             { 
                 //find the separator
-                iCount = oneLineText.IndexOf(separatorText);
+                iIndex = oneLineText.IndexOf(separatorText);
                 //if separator not found
-                if (iCount == -1)
+                if (iIndex == -1)
                 {
                     // A null separatorText makes IndexOf throw; the empty catch below turns that
                     // into an empty result.
@@ -82,7 +82,7 @@ namespace Norrano.Dism.Utilities
                 }
 
                 //get the portion of raw data we want
-                sePortion = oneLineText.Substring(iCount + 1); //start from (@: path + 1), get the rest of the string
+                sePortion = oneLineText.Substring(iIndex + 1); //start from (@: path + 1), get the rest of the string
 
                 // Substring skips only one character past the separator, so it is correct only for
                 // one-character separators; ": value" becomes " value" and Trim removes the space.
@@ -107,7 +107,7 @@ namespace Norrano.Dism.Utilities
         /// </summary>
         public static void RemoveToken4DateTime(string oneLineText, string separatorText, out string pNewText)
         {
-            int iCount = 0;
+            int iIndex = 0;
             string[] aSubStrings;
             string nText = string.Empty;
 
@@ -122,9 +122,9 @@ namespace Norrano.Dism.Utilities
             }
 
             //find the separator
-            iCount = oneLineText.IndexOf(separatorText);
+            iIndex = oneLineText.IndexOf(separatorText);
             //if separator not found
-            if (iCount == -1)
+            if (iIndex == -1)
             {
                 //not found, ex: that don't have token
                 //input:  2/14/2006 6:00:07 PM
@@ -185,7 +185,7 @@ namespace Norrano.Dism.Utilities
         {
             const string OpCompletedSuccessfully_string = "The operation completed successfully.";
             bool bResult = false;
-            int iCount = 0;
+            int iIndex = 0;
 
             //check if input text is valid
             if (string.IsNullOrEmpty(oneLineText) ||
@@ -195,8 +195,8 @@ namespace Norrano.Dism.Utilities
                 return bResult;
             }
 
-            iCount = oneLineText.IndexOf(OpCompletedSuccessfully_string);
-            bResult = iCount >= 0;
+            iIndex = oneLineText.IndexOf(OpCompletedSuccessfully_string);
+            bResult = iIndex >= 0;
 
             return bResult;
         }
@@ -209,7 +209,7 @@ namespace Norrano.Dism.Utilities
         {
             const string NoMountedImagesFound_string = "No mounted images found.";
             bool bResult = false;
-            int iCount = 0;
+            int iIndex = 0;
 
             //check if input text is valid
             if (string.IsNullOrEmpty(oneLineText) ||
@@ -219,8 +219,8 @@ namespace Norrano.Dism.Utilities
                 return bResult;
             }
 
-            iCount = oneLineText.IndexOf(NoMountedImagesFound_string);
-            bResult = iCount >= 0;
+            iIndex = oneLineText.IndexOf(NoMountedImagesFound_string);
+            bResult = iIndex >= 0;
 
             return bResult;
         }
